@@ -1,0 +1,11 @@
+namespace Elmerio.Galrodex.Smtp
+{
+    public enum SmtpSessionState
+    {
+        Connected,
+        HeloCommandReceived,
+        MailCommandReceived,
+        RcptCommandReceived,
+        DataCommandReceived
+    }
+}
