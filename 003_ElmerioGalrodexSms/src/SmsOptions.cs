@@ -26,5 +26,6 @@ namespace Elmerio.Galrodex.Sms
 		RejectDuplicates = 0x04,
 		ValidityPeriodPresent = 0x10,
 		RequestDeliveryReport = 0x20,
+		RequestReplyPath = 0x80,
 	}
 }

@@ -43,10 +43,10 @@ namespace Elmerio.Galrodex.Web.Handlers
                     Database.Insert(u);
                 }
                     );
+                success = true;
             }
             catch (Exception)
             {
-                success = true;
             }
 
             using (var writer = new System.IO.StreamWriter(context.Response.OutputStream))

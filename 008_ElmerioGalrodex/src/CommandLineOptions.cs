@@ -7,7 +7,7 @@ namespace Elmerio.Galrodex
         /// <summary>
         /// Defaults to false, so delivery runs unless -d or --disable-delivery is given.
         /// </summary>
-        [Option('d', "disable-delivery", DefaultValue = false, Required = false, HelpText = "Disables the delivery of email and sms")]
+        [Option('d', "disable-delivery", Default = false, Required = false, HelpText = "Disables the delivery of email and sms")]
         public bool DisableDelivery { get; set; }
     }
 }

@@ -174,7 +174,7 @@ namespace Elmerio.Galrodex
 				database.QueryIncomingSmsWithoutStatus(
 					DeliveryStatusValue.Delivered,
 					DeliveryStatusValue.FailedPermanently,
-					DeliveryStatusValue.UnknownError
+					DeliveryStatusValue.InProgress
 					)
 				.Where(s => (DateTime.Now - s.DateReceived).TotalHours < configuration.Current.IncomingSmsValidityPeriod)
 				;
@@ -192,7 +192,7 @@ namespace Elmerio.Galrodex
 					DeliveryAttempt deliveryAttempt = new DeliveryAttempt {
 						Date = DateTime.Now,
 					};
-					deliveryAttempt.Status = DeliveryStatusValue.UnknownError.ToString();
+					deliveryAttempt.Status = DeliveryStatusValue.InProgress.ToString();
 
 					database.Insert(deliveryAttempt);
 
@@ -261,7 +261,7 @@ namespace Elmerio.Galrodex
 								}
 								else
 								{
-									deliveryAttempt.Status = DeliveryStatusValue.NotDelivered.ToString();
+									deliveryAttempt.Status = DeliveryStatusValue.Failed.ToString();
 									deliveryAttempt.Error = ex.Message;
 								}
 							}
@@ -280,8 +280,8 @@ namespace Elmerio.Galrodex
 				database.QueryIncomingEMailWithoutStatus(
 					DeliveryStatusValue.Delivered,
 					DeliveryStatusValue.FailedPermanently,
-					DeliveryStatusValue.IgnoredByPlugin,
-					DeliveryStatusValue.UnknownError
+					DeliveryStatusValue.HandledByPreprocessor,
+					DeliveryStatusValue.InProgress
 				)
 				.Where(e => (DateTime.Now - e.DateReceived).TotalHours < configuration.Current.IncomingEMailValidityPeriod);
 
@@ -295,13 +295,13 @@ namespace Elmerio.Galrodex
 				DeliveryAttempt deliveryAttempt = new DeliveryAttempt {
 					Date = DateTime.Now
 				};
-				deliveryAttempt.Status = DeliveryStatusValue.UnknownError.ToString();
+				deliveryAttempt.Status = DeliveryStatusValue.InProgress.ToString();
 				database.Insert(deliveryAttempt);
 
 				// First pass the mail over to all processors that should have a chance to deal with this message
 				if(!PreDeliveryEMailProcessors.OrderByDescending(e => e.Priority).All(p => p.ProcessEmail(EMail) == PreDeliveryProcessingResult.ProccessedAndUnhandled))
 				{
-					deliveryAttempt.Status = DeliveryStatusValue.IgnoredByPlugin.ToString();
+					deliveryAttempt.Status = DeliveryStatusValue.HandledByPreprocessor.ToString();
 					if(logger.IsTraceEnabled)
 						logger.Trace("EMail to SMS handled by preprocessor");
 				}
@@ -373,7 +373,7 @@ namespace Elmerio.Galrodex
 
 								try
 								{
-									modemClient.SendSms(recipientUser.MobileNumber, messageText, SmsOptions.RequestDeliveryReport | SmsOptions.RequestReplyPath, ValidityScheme.Relative, 1, DataCodingScheme.SevenBitDefaultAlphabet);
+									modemClient.SendSms(recipientUser.MobileNumber, messageText, SmsOptions.RequestDeliveryReport | SmsOptions.RequestReplyPath, ValidityScheme.Days, 1, DataCodingScheme.Ascii);
 									deliveryAttempt.Status = DeliveryStatusValue.Delivered.ToString();
 									if(logger.IsTraceEnabled)
 										logger.Trace("EMail from {0} delivered to {1}", senderUser.Initials, recipientUser.Initials);
@@ -389,7 +389,7 @@ namespace Elmerio.Galrodex
 									}
 									else
 									{
-										deliveryAttempt.Status = DeliveryStatusValue.NotDelivered.ToString();
+										deliveryAttempt.Status = DeliveryStatusValue.Failed.ToString();
 										deliveryAttempt.Error = ex.Message;
 										if (logger.IsErrorEnabled)
 											logger.Error("EMail to sms delivery failed: {0}", ex.Message);

@@ -85,7 +85,7 @@ namespace Elmerio.Galrodex
             this.configuration = new ConfigurationManager(this.Database);
 
             var commandLineOptions = new CommandLineOptions();
-            var success = Parser.Default.ParseArguments(args, commandLineOptions);         
+            var success = Parser.Default.ParseArguments<CommandLineOptions>(args).WithParsed(o => commandLineOptions = o).Tag == ParserResultType.Parsed;         
             if (success && commandLineOptions.DisableDelivery)
             {                                                
                 logger.Warn("Disabling EMail and SMS delivery!!!");
@@ -151,9 +151,9 @@ namespace Elmerio.Galrodex
                 logger.Info("Backing up database and closing the application");
             }
 
-            // The file name uses the culture's short date format, so a format containing '/' would
-            // yield an invalid path; a second exit on the same day reuses the same name.
-            this.Database.Backup(string.Format("galrodex.db.{0}.backup", DateTime.Now.ToShortDateString()));
+            // A fixed date format keeps '/' out of the file name; a second exit on the same day
+            // reuses the same name.
+            this.Database.Backup(string.Format("galrodex.db.{0}.backup", DateTime.Now.ToString("yyyyMMdd")));
             this.Database.Close();
         }
 

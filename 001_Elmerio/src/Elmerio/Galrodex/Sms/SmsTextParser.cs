@@ -13,6 +13,16 @@ namespace Elmerio.Galrodex.Sms
     {
         internal Regex regex;
 
+        public SmsTextParser()
+        {
+            regex = new Regex("^([0-9A-Fa-f]{4})+$");
+        }
+
+        public string ParseText(string text)
+        {
+            return regex.IsMatch(text) ? fromHex(text) : text;
+        }
+
         internal string fromHex(string s)
         {
             HexHelpers.HexByteParser parseByte = new HexHelpers.HexByteParser();

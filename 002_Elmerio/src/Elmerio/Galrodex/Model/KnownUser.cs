@@ -1,4 +1,5 @@
 using System;
+using FileHelpers;
 using SQLite;
 
 namespace Elmerio.Galrodex.Model
@@ -7,6 +8,7 @@ namespace Elmerio.Galrodex.Model
     /// A person allowed to exchange mail and sms through the service, matched by initials, address
     /// or mobile number.
     /// </summary>
+    [DelimitedRecord(";")]
     public class KnownUser
     {
         [PrimaryKey]
@@ -36,6 +38,7 @@ namespace Elmerio.Galrodex.Model
         /// <summary>
         /// Stored as raw bytes; the hashing scheme is outside this record.
         /// </summary>
+        [FieldHidden]
         public byte[] PasswordHash { get; set; }
         /// <summary>
         /// Temporary recipients are created for unknown numbers; ExpirationDate applies to them
