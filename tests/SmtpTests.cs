@@ -1,0 +1,50 @@
+using System.Linq;
+using Xunit;
+
+namespace Elmerio.Galrodex.Tests
+{
+    public class SmtpTests
+    {
+        [Fact]
+        public void SessionStoresOneMailPerRecipient()
+        {
+            using (var galrodex = new GalrodexRun())
+            {
+                galrodex.Start();
+                var answers = GalrodexRun.Smtp("EHLO client.example.com", "MAIL FROM:<ab@example.com>",
+                    "RCPT TO:<+31600000001@galrodex.local>", "RCPT TO:<+31600000002@galrodex.local>", "DATA",
+                    "Subject: Meeting\r\nX-Note: kept\r\n\r\nSee you at ten\r\n.", "QUIT");
+
+                Assert.Equal(new[] { "220", "250", "250", "250", "250", "354", "250", "221" }, answers.Select(a => a.Substring(0, 3)));
+                using (var database = galrodex.OpenDatabase())
+                {
+                    var mails = database.QueryIncomingEMail(m => true).ToList();
+                    Assert.Equal(new[] { "+31600000001@galrodex.local", "+31600000002@galrodex.local" }, mails.Select(m => m.RecipientAddress));
+                    Assert.All(mails, m =>
+                    {
+                        Assert.Equal("ab@example.com", m.SenderAddress);
+                        Assert.Equal("client.example.com", m.ServerDomain);
+                        Assert.Equal("Meeting", m.Subject);
+                        Assert.Equal("Subject:Meeting\nX-Note:kept", m.Headers);
+                        Assert.Equal("See you at ten", m.Body.TrimEnd());
+                    });
+                }
+            }
+        }
+
+        [Fact]
+        public void SessionAnswersWrongOrderBadArgumentsAndUnknownCommands()
+        {
+            using (var galrodex = new GalrodexRun())
+            {
+                galrodex.Start();
+                var answers = GalrodexRun.Smtp("MAIL FROM:<ab@example.com>", "HELO", "HELO client", "MAIL FROM: nobody",
+                    "DATA", "RSET", "NOOP", "VRFY ab", "QUIT");
+
+                Assert.Equal(new[] { "220", "503", "501", "250", "501", "503", "250", "250", "500", "221" }, answers.Select(a => a.Substring(0, 3)));
+                using (var database = galrodex.OpenDatabase())
+                    Assert.Empty(database.QueryIncomingEMail(m => true));
+            }
+        }
+    }
+}
