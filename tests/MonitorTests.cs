@@ -1,0 +1,177 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Elmerio.Galrodex.Model;
+using Xunit;
+
+namespace Elmerio.Galrodex.Tests
+{
+    /// <summary>
+    /// Galrodex against the modem and mail server stand-ins, with Alice (AB) and Carl (CD) known.
+    /// </summary>
+    public sealed class Gateway : IDisposable
+    {
+        public ModemStandIn Modem { get; } = new ModemStandIn();
+        public MailSink Sink { get; } = new MailSink();
+        public GalrodexRun Galrodex { get; }
+
+        public Gateway(Action<ModemStandIn> receive, bool allowTemporaryRecipients = true)
+        {
+            receive(Modem);
+            Galrodex = new GalrodexRun((database, configuration) =>
+            {
+                configuration.ModemSerialPort = Modem.Link;
+                configuration.OutgoingSmtpHostname = "127.0.0.1";
+                configuration.OutgoingSmtpPort = Sink.Port;
+                configuration.AllowTemporaryRecipients = allowTemporaryRecipients;
+                database.Insert(new KnownUser { Initials = "AB", EMailAddress = "ab@example.com", MobileNumber = "+31600000001", Name = "Alice", Surname = "Brown", IsAllowedToSendSms = true, IsAllowedToSendEMail = true });
+                database.Insert(new KnownUser { Initials = "CD", EMailAddress = "cd@example.com", MobileNumber = "+31600000002", Name = "Carl", Surname = "Dane", IsAllowedToSendSms = true, IsAllowedToSendEMail = true });
+            });
+        }
+
+        /// <summary>
+        /// Waits until count delivery attempts have an outcome.
+        /// </summary>
+        public void WaitForOutcomes(int count)
+        {
+            Galrodex.WaitFor(() =>
+            {
+                using (var database = Galrodex.OpenDatabase())
+                    return database.QueryDeliveryAttempt(a => a.Status != "InProgress").Count() == count;
+            }, 150, count + " delivery outcomes");
+        }
+
+        public void Dispose()
+        {
+            Galrodex.Dispose();
+            Modem.Dispose();
+            Sink.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// One monitor cycle: three SMS on the modem and three mails received on port 25.
+    /// </summary>
+    public sealed class DeliveryCycle : IDisposable
+    {
+        public Gateway Gateway { get; } = new Gateway(modem =>
+        {
+            modem.Receive("1", "+31600000002", "AB hello");
+            modem.Receive("2", "+31600000002", "00410042002000680069"); // "AB hi" in UCS2
+            modem.Receive("3", "+31699999999", "XY who is this");
+        });
+
+        public DeliveryCycle()
+        {
+            Gateway.Galrodex.Start(preload: ModemStandIn.Preload);
+            GalrodexRun.SendMail("cd@example.com", "+31600000001@galrodex.local", "Meeting");
+            GalrodexRun.SendMail("cd@example.com", "+31611111111@galrodex.local", "Lunch");
+            GalrodexRun.SendMail("stranger@example.com", "+31600000001@galrodex.local", "Spam");
+            Gateway.WaitForOutcomes(6);
+        }
+
+        public void Dispose()
+        {
+            Gateway.Dispose();
+        }
+    }
+
+    public class MonitorTests : IClassFixture<DeliveryCycle>
+    {
+        readonly Gateway gateway;
+
+        public MonitorTests(DeliveryCycle cycle)
+        {
+            gateway = cycle.Gateway;
+        }
+
+        [Fact]
+        public void ReadSmsAreStoredDecodedAndDeletedFromTheModem()
+        {
+            Assert.Empty(gateway.Modem.Stored);
+            using (var database = gateway.Galrodex.OpenDatabase())
+            {
+                var sms = database.QueryIncomingSms(s => true).ToList();
+                Assert.Equal(new[] { "AB", "AB", "XY" }, sms.Select(s => s.RecipientInitials));
+                Assert.Equal(new[] { " hello", " hi", "XY who is this" }, sms.Select(s => s.Text));
+                Assert.NotEmpty(database.GetSignalStrengthEntries());
+            }
+        }
+
+        [Fact]
+        public void SmsFromAKnownSenderIsMailedToTheUserWithItsInitials()
+        {
+            Assert.Equal(2, gateway.Sink.Mails.Count);
+            Assert.All(gateway.Sink.Mails, mail =>
+            {
+                Assert.Contains("Subject: [Galrodex] Bericht van +31600000002", mail);
+                Assert.Contains("<ab@example.com>", mail);
+            });
+            using (var database = gateway.Galrodex.OpenDatabase())
+            {
+                Assert.Equal(2, database.QueryIncomingSmsWithStatus(DeliveryStatusValue.Delivered).Count());
+                Assert.Equal("+31699999999", database.QueryIncomingSmsWithStatus(DeliveryStatusValue.FailedPermanently).Single().MobileNumber);
+            }
+        }
+
+        [Fact]
+        public void MailFromAKnownSenderIsSentAsSms()
+        {
+            Assert.Equal(new[] { "+31600000001\tMeeting CD", "+31611111111\tLunch CD" }, gateway.Modem.Sent);
+            using (var database = gateway.Galrodex.OpenDatabase())
+            {
+                Assert.Equal(new[] { "Meeting", "Lunch" }, database.QueryIncomingEMailWithStatus(DeliveryStatusValue.Delivered).Select(m => m.Subject));
+                Assert.Equal("Spam", database.QueryIncomingEMailWithStatus(DeliveryStatusValue.FailedPermanently).Single().Subject);
+                Assert.True(database.QueryKnownUsers(u => u.MobileNumber == "+31611111111").Single().IsTemporary);
+            }
+        }
+    }
+
+    public class MonitorRuleTests
+    {
+        [Fact]
+        public void MailToAnUnknownNumberWithoutTemporaryRecipientsFailsAndIsMailedBack()
+        {
+            using (var gateway = new Gateway(modem => { }, allowTemporaryRecipients: false))
+            {
+                gateway.Galrodex.Start(preload: ModemStandIn.Preload);
+                GalrodexRun.SendMail("cd@example.com", "+31622222222@galrodex.local", "Hello");
+                gateway.WaitForOutcomes(1);
+                gateway.Galrodex.WaitFor(() => gateway.Sink.Mails.Count == 1, 30, "the failure mail");
+
+                using (var database = gateway.Galrodex.OpenDatabase())
+                {
+                    Assert.Equal("FailedPermanently", database.QueryDeliveryAttempt(a => true).Single().Status);
+                    Assert.Empty(database.QueryKnownUsers(u => u.MobileNumber == "+31622222222"));
+                }
+                Assert.Contains("Subject: [Galrodex] Uw bericht naar +31622222222@galrodex.local werd niet afgeleverd", gateway.Sink.Mails[0]);
+                Assert.Contains("To: \"Dane Carl\" <cd@example.com>", gateway.Sink.Mails[0]);
+                Assert.Empty(gateway.Modem.Sent);
+            }
+        }
+
+        [Fact]
+        public void PausedDeliveryStoresButDeliversNothing()
+        {
+            using (var gateway = new Gateway(modem => modem.Receive("1", "+31600000002", "AB hello")))
+            {
+                gateway.Galrodex.Start("-d", ModemStandIn.Preload);
+                GalrodexRun.SendMail("cd@example.com", "+31600000001@galrodex.local", "Meeting");
+                gateway.Galrodex.WaitFor(() =>
+                {
+                    using (var database = gateway.Galrodex.OpenDatabase())
+                        return gateway.Modem.Stored.Length == 0 && database.QueryIncomingSms(s => true).Count() == 1;
+                }, 60, "the SMS to be read");
+                Thread.Sleep(5000);
+
+                using (var database = gateway.Galrodex.OpenDatabase())
+                {
+                    Assert.Single(database.QueryIncomingEMail(m => true));
+                    Assert.Empty(database.QueryDeliveryAttempt(a => true));
+                }
+                Assert.Empty(gateway.Sink.Mails);
+                Assert.Empty(gateway.Modem.Sent);
+            }
+        }
+    }
+}
