@@ -1,4 +1,7 @@
+using System.CodeDom.Compiler;
+using System.IO;
 using System.Linq;
+using Microsoft.CSharp;
 using Xunit;
 
 namespace Elmerio.Galrodex.Tests
@@ -44,6 +47,37 @@ namespace Elmerio.Galrodex.Tests
                 Assert.Equal(new[] { "220", "503", "501", "250", "501", "503", "250", "250", "500", "221" }, answers.Select(a => a.Substring(0, 3)));
                 using (var database = galrodex.OpenDatabase())
                     Assert.Empty(database.QueryIncomingEMail(m => true));
+            }
+        }
+    
+        [Fact]
+        public void FilterPluginsInTheProgramFolderAreApplied()
+        {
+            using (var galrodex = new GalrodexRun())
+            {
+                var plugin = new CompilerParameters(new[] { "System.ComponentModel.Composition.dll", Path.Combine(galrodex.Folder, "Elmerio.Galrodex.dll") },
+                    Path.Combine(galrodex.Folder, "Filters.dll"));
+                var compiled = new CSharpCodeProvider().CompileAssemblyFromSource(plugin, @"
+                    using System.ComponentModel.Composition;
+                    using Elmerio.Galrodex.Smtp.Interfaces;
+                    [Export(typeof(ISenderFilter))]
+                    public class NoSpam : ISenderFilter
+                    {
+                        public bool SenderAccepted(string address) { return !address.StartsWith(""spam@""); }
+                        public int Priority { get { return 1; } }
+                    }
+                    [Export(typeof(IRecipientFilter))]
+                    public class OnlyMobiles : IRecipientFilter
+                    {
+                        public bool RecipientAccepted(string address) { return address.StartsWith(""+""); }
+                        public int Priority { get { return 1; } }
+                    }");
+                Assert.Empty(compiled.Errors);
+                galrodex.Start();
+
+                var answers = GalrodexRun.Smtp("HELO client", "MAIL FROM:<spam@example.com>", "MAIL FROM:<ab@example.com>",
+                    "RCPT TO:<info@galrodex.local>", "RCPT TO:<+31600000001@galrodex.local>");
+                Assert.Equal(new[] { "220", "250", "550", "250", "550", "250" }, answers.Select(a => a.Substring(0, 3)));
             }
         }
     }
