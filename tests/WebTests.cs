@@ -51,6 +51,17 @@ namespace Elmerio.Galrodex.Tests
             return response.Content.ReadAsStringAsync().Result;
         }
 
+        /// <summary>
+        /// Downloads a CSV export and answers its lines.
+        /// </summary>
+        static string[] GetCsv(string path)
+        {
+            var response = Get(path);
+            Assert.Equal("text/csv", response.Content.Headers.ContentType.MediaType);
+            Assert.Equal("attachment", response.Content.Headers.ContentDisposition.DispositionType);
+            return response.Content.ReadAsStringAsync().Result.Trim().Split('\n');
+        }
+
         static string Post(string path, object json)
         {
             var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(json));
@@ -94,9 +105,7 @@ namespace Elmerio.Galrodex.Tests
                 var delivered = JArray.Parse(GetText("/api/email2sms?status=Delivered&count=10&page=0"));
                 Assert.Equal("Delivered", (string)delivered.Single()["DeliveryStatus"]);
 
-                var csv = Get("/api/email2sms?format=csv");
-                Assert.Equal("text/csv", csv.Content.Headers.ContentType.MediaType);
-                var lines = csv.Content.ReadAsStringAsync().Result.Trim().Split('\n');
+                var lines = GetCsv("/api/email2sms?format=csv");
                 Assert.Equal(2, lines.Length);
                 Assert.Contains(";Delivered one;Delivered", lines[1]);
             }
@@ -125,9 +134,7 @@ namespace Elmerio.Galrodex.Tests
                 Assert.Equal("ab@example.com", (string)sms["RecipientEMailAddress"]);
                 Assert.Equal("Alice", (string)sms["SenderName"]);
 
-                var csv = Get("/api/sms2email?format=csv");
-                Assert.Equal("text/csv", csv.Content.Headers.ContentType.MediaType);
-                var line = csv.Content.ReadAsStringAsync().Result.Trim();
+                var line = GetCsv("/api/sms2email?format=csv").Single();
                 Assert.StartsWith("1;+31600000001; hi there;", line);
                 Assert.EndsWith(";FailedPermanently", line);
             }
@@ -141,9 +148,7 @@ namespace Elmerio.Galrodex.Tests
                 var users = JArray.Parse(GetText("/api/knownusers"));
                 Assert.Equal(new[] { "Administrator", "Alice", "Lou" }, users.Select(u => (string)u["Name"]));
 
-                var csv = Get("/api/knownusers?format=csv");
-                Assert.Equal("text/csv", csv.Content.Headers.ContentType.MediaType);
-                var lines = csv.Content.ReadAsStringAsync().Result.Trim().Split('\n');
+                var lines = GetCsv("/api/knownusers?format=csv");
                 Assert.Equal(3, lines.Length);
                 Assert.StartsWith("2;AB;ab@example.com;+31600000001;Alice;Brown;", lines[1]);
             }
