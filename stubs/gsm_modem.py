@@ -5,9 +5,10 @@ Opens a pseudo-terminal, links its slave to LINK and serves the AT commands that
 sends. The SIM's message memory is the folder FOLDER/inbox: each file NAME.sms there is a received
 message, its first line the sender's number and the rest its text, dated when the file arrived.
 AT+CMGD deletes the file. Each message sent with AT+CMGS is appended to FOLDER/sent.txt as
-"number<TAB>text". Galrodex needs ptyserial.so preloaded to open the pseudo-terminal.
+"number<TAB>text". With --pin the SIM is locked until AT+CPIN gives that PIN. Galrodex needs
+ptyserial.so preloaded to open the pseudo-terminal.
 
-Usage: gsm_modem.py LINK FOLDER [--signal RSSI]
+Usage: gsm_modem.py LINK FOLDER [--signal RSSI] [--pin PIN]
 """
 import argparse
 import os
@@ -20,6 +21,7 @@ parser = argparse.ArgumentParser()
 parser.add_argument('link')
 parser.add_argument('folder')
 parser.add_argument('--signal', type=int, default=20, help='the received signal strength, 0 to 31')
+parser.add_argument('--pin', help='the SIM PIN; without it the SIM is ready')
 options = parser.parse_args()
 
 inbox = os.path.join(options.folder, 'inbox')
@@ -32,6 +34,7 @@ os.symlink(os.ttyname(slave), options.link)
 
 indexes = {}  # message file name -> its index in the SIM memory
 read = set()
+locked = options.pin is not None
 sent_count = 0
 
 
@@ -74,14 +77,18 @@ def delete_message(index):
 
 def command(line):
     """Answers one command line; returns the recipient's number after AT+CMGS, else None."""
+    global locked
     line = line.strip()
     if not line:
         return None
     upper = line.upper()
-    if upper == 'AT' or upper == 'AT+CMGF=1' or upper.startswith('AT+CSMP=') or upper.startswith('AT+CSCS='):
+    if upper == 'AT+CMGF=1' or upper.startswith('AT+CSMP='):
         answer('\r\nOK\r\n')
     elif upper == 'AT+CPIN?':
-        answer('\r\n+CPIN: READY\r\n\r\nOK\r\n')
+        answer('\r\n+CPIN: %s\r\n\r\nOK\r\n' % ('SIM PIN' if locked else 'READY'))
+    elif re.fullmatch(r'AT\+CPIN="[^"]*"', upper) and locked:
+        locked = line[9:-1] != options.pin
+        answer('\r\n+CME ERROR: 16\r\n' if locked else '\r\nOK\r\n')
     elif upper == 'AT+CSQ':
         answer('\r\n+CSQ: %d,99\r\n\r\nOK\r\n' % options.signal)
     elif upper.startswith('AT+CMGL'):

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using Elmerio.Galrodex.Model;
 using Xunit;
@@ -7,16 +8,18 @@ using Xunit;
 namespace Elmerio.Galrodex.Tests
 {
     /// <summary>
-    /// Galrodex against the modem and mail server stand-ins, with Alice (AB) and Carl (CD) known.
+    /// Galrodex against the modem and mail server stand-ins, with Alice (AB) and Carl (CD) known;
+    /// the modem's SIM has the default SimPin unless pin says otherwise.
     /// </summary>
     public sealed class Gateway : IDisposable
     {
-        public ModemStandIn Modem { get; } = new ModemStandIn();
+        public ModemStandIn Modem { get; }
         public MailSink Sink { get; } = new MailSink();
         public GalrodexRun Galrodex { get; }
 
-        public Gateway(Action<ModemStandIn> receive, bool allowTemporaryRecipients = true)
+        public Gateway(Action<ModemStandIn> receive, bool allowTemporaryRecipients = true, string pin = "1111")
         {
+            Modem = new ModemStandIn(pin);
             receive(Modem);
             Galrodex = new GalrodexRun((database, configuration) =>
             {
@@ -171,6 +174,23 @@ namespace Elmerio.Galrodex.Tests
                 }
                 Assert.Empty(gateway.Sink.Mails);
                 Assert.Empty(gateway.Modem.Sent);
+            }
+        }
+
+        [Fact]
+        public void AWrongSimPinLeavesGalrodexServingWithoutTheMonitor()
+        {
+            using (var gateway = new Gateway(modem => modem.Receive("1", "+31600000002", "AB hello"), pin: "2222"))
+            {
+                gateway.Galrodex.Start(preload: ModemStandIn.Preload);
+                gateway.Galrodex.WaitFor(() =>
+                {
+                    lock (gateway.Galrodex.Output)
+                        return gateway.Galrodex.Output.ToString().Contains("Failed to initialize the modem client");
+                }, 30, "the failed modem start");
+
+                Assert.Equal(HttpStatusCode.OK, GalrodexRun.Web().GetAsync("/api/status").Result.StatusCode);
+                Assert.Single(gateway.Modem.Stored);
             }
         }
     }

@@ -10,7 +10,8 @@ using System.Threading;
 namespace Elmerio.Galrodex.Tests
 {
     /// <summary>
-    /// The GSM modem stand-in of stubs/, on a pseudo-terminal in a folder of its own.
+    /// The GSM modem stand-in of stubs/, on a pseudo-terminal in a folder of its own, its SIM locked
+    /// with pin.
     /// </summary>
     public sealed class ModemStandIn : IDisposable
     {
@@ -24,11 +25,11 @@ namespace Elmerio.Galrodex.Tests
 
         string Inbox => Path.Combine(Folder, "inbox");
 
-        public ModemStandIn()
+        public ModemStandIn(string pin)
         {
             Directory.CreateDirectory(Inbox);
             var script = Path.Combine(GalrodexRun.Root, "stubs", "gsm_modem.py");
-            process = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" \"{2}\"", script, Link, Folder)) { UseShellExecute = false });
+            process = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" \"{2}\" --pin {3}", script, Link, Folder, pin)) { UseShellExecute = false });
             for (int i = 0; i < 50 && !File.Exists(Link); i++)
                 Thread.Sleep(100);
         }

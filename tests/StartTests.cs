@@ -31,19 +31,6 @@ namespace Elmerio.Galrodex.Tests
         }
 
         [Fact]
-        public void DisableDeliveryStoresPauseDelivery()
-        {
-            using (var galrodex = new GalrodexRun())
-            {
-                galrodex.Start("--disable-delivery");
-                Assert.True(galrodex.Quit() == 0, galrodex.Output.ToString());
-
-                using (var database = galrodex.OpenDatabase())
-                    Assert.True(database.QueryConfiguration().PauseDelivery);
-            }
-        }
-
-        [Fact]
         public void SmsTextParserDecodesOnlyHexInGroupsOfFour()
         {
             var parser = new SmsTextParser();

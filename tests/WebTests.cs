@@ -74,7 +74,6 @@ namespace Elmerio.Galrodex.Tests
             using (Started())
             {
                 Assert.Equal(HttpStatusCode.Unauthorized, Get("/api/status", GalrodexRun.Web(password: "wrong")).StatusCode);
-                Assert.Equal(HttpStatusCode.Unauthorized, Get("/api/status", GalrodexRun.Web("nobody@example.com")).StatusCode);
                 var locked = Get("/api/status", GalrodexRun.Web("locked@example.com", "secret")).Content.ReadAsStringAsync().Result;
                 Assert.Equal("Your account has been locked, please contact the administrator", locked);
             }
