@@ -5,8 +5,9 @@ Opens a pseudo-terminal, links its slave to LINK and serves the AT commands that
 sends. The SIM's message memory is the folder FOLDER/inbox: each file NAME.sms there is a received
 message, its first line the sender's number and the rest its text, dated when the file arrived.
 AT+CMGD deletes the file. Each message sent with AT+CMGS is appended to FOLDER/sent.txt as
-"number<TAB>text". With --pin the SIM is locked until AT+CPIN gives that PIN. Galrodex needs
-ptyserial.so preloaded to open the pseudo-terminal.
+"number<TAB>text". With --pin the SIM is locked until AT+CPIN gives that PIN, which is answered
+with OK and then "+CPIN: READY", as modems do. Galrodex needs ptyserial.so preloaded to open the
+pseudo-terminal.
 
 Usage: gsm_modem.py LINK FOLDER [--signal RSSI] [--pin PIN]
 """
@@ -88,7 +89,7 @@ def command(line):
         answer('\r\n+CPIN: %s\r\n\r\nOK\r\n' % ('SIM PIN' if locked else 'READY'))
     elif re.fullmatch(r'AT\+CPIN="[^"]*"', upper) and locked:
         locked = line[9:-1] != options.pin
-        answer('\r\n+CME ERROR: 16\r\n' if locked else '\r\nOK\r\n')
+        answer('\r\n+CME ERROR: 16\r\n' if locked else '\r\nOK\r\n\r\n+CPIN: READY\r\n')
     elif upper == 'AT+CSQ':
         answer('\r\n+CSQ: %d,99\r\n\r\nOK\r\n' % options.signal)
     elif upper.startswith('AT+CMGL'):

@@ -92,10 +92,27 @@ namespace Elmerio.Galrodex.Tests
         public void HelperCommandsDecodeSubjectsAndEncodeGsmText()
         {
             var printed = Type("decode_email_subject", "=?UTF-8?B?SGFsbG8gV2VyZWxk?= and =?ISO-8859-1?Q?caf=E9_au_lait?=",
+                "decode_email_subject", "snake_case =?UTF-8?Q?caf=C3=A9_=5F?=",
                 "gsm_encode_string", "x²{ü}€ [a]");
 
             Assert.Contains("Result: Hallo Wereld and café au lait", printed);
+            Assert.Contains("Result: snake_case café _", printed);
             Assert.Contains("Result: x2(ü)* (a)", printed);
+        }
+
+        [Fact]
+        public void TheEndOfTheInputQuits()
+        {
+            var input = Console.In;
+            Console.SetIn(new StringReader(""));
+            try
+            {
+                Assert.Null(Record.Exception(() => new CommandLineInterface(database).Run()));
+            }
+            finally
+            {
+                Console.SetIn(input);
+            }
         }
 
         public void Dispose()

@@ -28,6 +28,11 @@ namespace Elmerio.Galrodex.Tests
         public StringBuilder Output { get; } = new StringBuilder();
 
         /// <summary>
+        /// Variables set for the program, such as its culture (LANG) and time zone (TZ).
+        /// </summary>
+        public Dictionary<string, string> Environment { get; } = new Dictionary<string, string>();
+
+        /// <summary>
         /// Copies the program; prepare, when given, fills a new database before the start.
         /// </summary>
         public GalrodexRun(Action<GalrodexDatabase, ConfigurationEntry> prepare = null)
@@ -69,6 +74,8 @@ namespace Elmerio.Galrodex.Tests
             };
             if (preload != null)
                 startInfo.EnvironmentVariables["LD_PRELOAD"] = preload;
+            foreach (var variable in Environment)
+                startInfo.EnvironmentVariables[variable.Key] = variable.Value;
             process = Process.Start(startInfo);
             process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
             process.ErrorDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };

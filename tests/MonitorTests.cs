@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Elmerio.Galrodex.Model;
 using Xunit;
@@ -9,7 +10,8 @@ namespace Elmerio.Galrodex.Tests
 {
     /// <summary>
     /// Galrodex against the modem and mail server stand-ins, with Alice (AB) and Carl (CD) known;
-    /// the modem's SIM has the default SimPin unless pin says otherwise.
+    /// the modem's SIM has the default SimPin unless pin says otherwise. Given a timeZone, both run
+    /// in it.
     /// </summary>
     public sealed class Gateway : IDisposable
     {
@@ -17,9 +19,9 @@ namespace Elmerio.Galrodex.Tests
         public MailSink Sink { get; } = new MailSink();
         public GalrodexRun Galrodex { get; }
 
-        public Gateway(Action<ModemStandIn> receive, bool allowTemporaryRecipients = true, string pin = "1111")
+        public Gateway(Action<ModemStandIn> receive, bool allowTemporaryRecipients = true, string pin = "1111", string timeZone = null)
         {
-            Modem = new ModemStandIn(pin);
+            Modem = new ModemStandIn(pin, timeZone);
             receive(Modem);
             Galrodex = new GalrodexRun((database, configuration) =>
             {
@@ -30,6 +32,8 @@ namespace Elmerio.Galrodex.Tests
                 database.Insert(new KnownUser { Initials = "AB", EMailAddress = "ab@example.com", MobileNumber = "+31600000001", Name = "Alice", Surname = "Brown", IsAllowedToSendSms = true, IsAllowedToSendEMail = true });
                 database.Insert(new KnownUser { Initials = "CD", EMailAddress = "cd@example.com", MobileNumber = "+31600000002", Name = "Carl", Surname = "Dane", IsAllowedToSendSms = true, IsAllowedToSendEMail = true });
             });
+            if (timeZone != null)
+                Galrodex.Environment["TZ"] = timeZone;
         }
 
         /// <summary>
@@ -53,7 +57,9 @@ namespace Elmerio.Galrodex.Tests
     }
 
     /// <summary>
-    /// One monitor cycle: three SMS on the modem and three mails received on port 25.
+    /// One monitor cycle: three SMS on the modem and three mails received on port 25. Both run west
+    /// of UTC, so the modem dates its SMS with a "-" time zone, and Galrodex in a culture whose
+    /// calendar is not the Gregorian one.
     /// </summary>
     public sealed class DeliveryCycle : IDisposable
     {
@@ -62,15 +68,24 @@ namespace Elmerio.Galrodex.Tests
             modem.Receive("1", "+31600000002", "AB hello");
             modem.Receive("2", "+31600000002", "00410042002000680069"); // "AB hi" in UCS2
             modem.Receive("3", "+31699999999", "XY who is this");
-        });
+        }, timeZone: "America/New_York");
 
         public DeliveryCycle()
         {
-            Gateway.Galrodex.Start(preload: ModemStandIn.Preload);
-            GalrodexRun.SendMail("cd@example.com", "+31600000001@galrodex.local", "Meeting");
-            GalrodexRun.SendMail("cd@example.com", "+31611111111@galrodex.local", "Lunch");
-            GalrodexRun.SendMail("stranger@example.com", "+31600000001@galrodex.local", "Spam");
-            Gateway.WaitForOutcomes(6);
+            Gateway.Galrodex.Environment["LANG"] = "th_TH.UTF-8";
+            try
+            {
+                Gateway.Galrodex.Start(preload: ModemStandIn.Preload);
+                GalrodexRun.SendMail("cd@example.com", "+31600000001@galrodex.local", "Meeting");
+                GalrodexRun.SendMail("cd@example.com", "+31611111111@galrodex.local", "Lunch");
+                GalrodexRun.SendMail("stranger@example.com", "+31600000001@galrodex.local", "Spam");
+                Gateway.WaitForOutcomes(6);
+            }
+            catch
+            {
+                Gateway.Dispose(); // xunit disposes no fixture that failed, and Galrodex would keep its ports
+                throw;
+            }
         }
 
         public void Dispose()
@@ -97,7 +112,7 @@ namespace Elmerio.Galrodex.Tests
                 var sms = database.QueryIncomingSms(s => true).ToList();
                 Assert.Equal(new[] { "AB", "AB", "XY" }, sms.Select(s => s.RecipientInitials));
                 Assert.Equal(new[] { " hello", " hi", "XY who is this" }, sms.Select(s => s.Text));
-                Assert.NotEmpty(database.GetSignalStrengthEntries());
+                Assert.Equal(20, database.GetSignalStrengthEntries().First().Value);
             }
         }
 
@@ -174,6 +189,31 @@ namespace Elmerio.Galrodex.Tests
                 }
                 Assert.Empty(gateway.Sink.Mails);
                 Assert.Empty(gateway.Modem.Sent);
+            }
+        }
+
+        [Fact]
+        public void AFailingCycleIsLoggedAndTheNextOneRuns()
+        {
+            using (var gateway = new Gateway(modem => { }))
+            {
+                using (var database = gateway.Galrodex.OpenDatabase())
+                {
+                    database.Insert(new IncomingEMail { SenderAddress = "cd@example.com", RecipientAddress = "+31600000001@galrodex.local", DateReceived = DateTime.Now });
+                    database.Insert(new IncomingEMail { SenderAddress = "cd@example.com", RecipientAddress = "+31600000001@galrodex.local", Subject = "=?x-unknown?B?SGFsbG8=?=", DateReceived = DateTime.Now });
+                }
+                Func<int> failedCycles = () =>
+                {
+                    lock (gateway.Galrodex.Output)
+                        return Regex.Matches(gateway.Galrodex.Output.ToString(), "Monitor cycle failed").Count;
+                };
+                gateway.Galrodex.Start(preload: ModemStandIn.Preload);
+                gateway.Galrodex.WaitFor(() => failedCycles() == 1, 60, "the cycle that fails on the unknown charset");
+                Assert.Equal(new[] { "+31600000001\t CD" }, gateway.Modem.Sent);
+
+                gateway.Modem.Unplug();
+                gateway.Galrodex.WaitFor(() => failedCycles() == 2, 60, "the next cycle, without the modem");
+                Assert.Equal(HttpStatusCode.OK, GalrodexRun.Web().GetAsync("/api/status").Result.StatusCode);
             }
         }
 

@@ -1,6 +1,8 @@
 using System.CodeDom.Compiler;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 using Microsoft.CSharp;
 using Xunit;
 
@@ -41,15 +43,41 @@ namespace Elmerio.Galrodex.Tests
             using (var galrodex = new GalrodexRun())
             {
                 galrodex.Start();
+                new TcpClient("127.0.0.1", 25).Close(); // a client that leaves before the greeting
                 var answers = GalrodexRun.Smtp("MAIL FROM:<ab@example.com>", "HELO", "HELO client", "MAIL FROM: nobody",
-                    "DATA", "RSET", "NOOP", "VRFY ab", "QUIT");
+                    "DATA", "RSET", "NOOP", "MAIL FROM:<ab@example.com>", "VRFY ab", "QUIT");
 
-                Assert.Equal(new[] { "220", "503", "501", "250", "501", "503", "250", "250", "500", "221" }, answers.Select(a => a.Substring(0, 3)));
+                Assert.Equal(new[] { "220", "503", "501", "250", "501", "503", "250", "250", "250", "500", "221" }, answers.Select(a => a.Substring(0, 3)));
                 using (var database = galrodex.OpenDatabase())
                     Assert.Empty(database.QueryIncomingEMail(m => true));
+                Assert.Equal(0, galrodex.Quit());
             }
         }
     
+        [Fact]
+        public void StopAndDisposeEndTheAcceptLoop()
+        {
+            var log = new NLog.Targets.MemoryTarget();
+            NLog.Config.SimpleConfigurator.ConfigureForTargetLogging(log, NLog.LogLevel.Error);
+            try
+            {
+                var stopped = new Smtp.SmtpServer("galrodex.local", null);
+                stopped.Start();
+                stopped.Stop();
+                var disposed = new Smtp.SmtpServer("galrodex.local", null);
+                disposed.Start();
+                disposed.Dispose();
+                Thread.Sleep(1000);
+
+                // At most the accept that each close interrupts fails; a loop left running fails again and again.
+                Assert.InRange(log.Logs.Count, 0, 2);
+            }
+            finally
+            {
+                NLog.LogManager.Configuration = null;
+            }
+        }
+
         [Fact]
         public void FilterPluginsInTheProgramFolderAreApplied()
         {

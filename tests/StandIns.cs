@@ -11,7 +11,7 @@ namespace Elmerio.Galrodex.Tests
 {
     /// <summary>
     /// The GSM modem stand-in of stubs/, on a pseudo-terminal in a folder of its own, its SIM locked
-    /// with pin.
+    /// with pin; its clock in timeZone (a TZ value) when given.
     /// </summary>
     public sealed class ModemStandIn : IDisposable
     {
@@ -25,11 +25,14 @@ namespace Elmerio.Galrodex.Tests
 
         string Inbox => Path.Combine(Folder, "inbox");
 
-        public ModemStandIn(string pin)
+        public ModemStandIn(string pin, string timeZone = null)
         {
             Directory.CreateDirectory(Inbox);
             var script = Path.Combine(GalrodexRun.Root, "stubs", "gsm_modem.py");
-            process = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" \"{2}\" --pin {3}", script, Link, Folder, pin)) { UseShellExecute = false });
+            var startInfo = new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" \"{2}\" --pin {3}", script, Link, Folder, pin)) { UseShellExecute = false };
+            if (timeZone != null)
+                startInfo.EnvironmentVariables["TZ"] = timeZone;
+            process = Process.Start(startInfo);
             for (int i = 0; i < 50 && !File.Exists(Link); i++)
                 Thread.Sleep(100);
         }
@@ -50,10 +53,19 @@ namespace Elmerio.Galrodex.Tests
             }
         }
 
+        /// <summary>
+        /// Ends the stand-in, as if the modem were unplugged.
+        /// </summary>
+        public void Unplug()
+        {
+            if (!process.HasExited)
+                process.Kill();
+            process.WaitForExit();
+        }
+
         public void Dispose()
         {
-            process.Kill();
-            process.WaitForExit();
+            Unplug();
             Directory.Delete(Folder, true);
         }
     }

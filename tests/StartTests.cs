@@ -38,6 +38,15 @@ namespace Elmerio.Galrodex.Tests
             Assert.Equal("AB hi", parser.ParseText("00410042002000680069"));
             Assert.Equal("AB hello", parser.ParseText("AB hello"));
             Assert.Equal("414", parser.ParseText("414"));
+            Assert.Equal("P\n", parser.ParseText("0050000A"));
+        }
+
+        [Fact]
+        public void ModemCommandsSendUcs2TextAndShortWeeksInDays()
+        {
+            Assert.Equal("00E9\x1A", ATCommandFactory.CreateSendMessageBodyCommand("é"));
+            Assert.Equal(173, ValidityScheme.Weeks.EncodeValue(1));
+            Assert.Equal(197, ValidityScheme.Weeks.EncodeValue(5));
         }
     }
 }

@@ -26,10 +26,14 @@ namespace Elmerio.Galrodex.Tests
             database.Insert(delivered);
             database.Insert(waiting);
             database.Insert(new DeliveryAttempt { IncomingEMailId = delivered.Id, Date = DateTime.Now, Status = "Delivered" });
+            database.Insert(new DeliveryAttempt { IncomingEMailId = waiting.Id, Date = DateTime.Now, Status = "FailedPermanently", Ignore = true });
 
             var sms = new IncomingSms { MobileNumber = "+31600000001", RecipientInitials = "AB", Text = " hi there", DateReceived = DateTime.Now };
             database.Insert(sms);
             database.Insert(new DeliveryAttempt { IncomingSmsId = sms.Id, Date = DateTime.Now, Status = "FailedPermanently", Error = "no recipient" });
+            var retried = new IncomingSms { MobileNumber = "+31600000001", RecipientInitials = "AB", Text = " try again", DateReceived = DateTime.Now };
+            database.Insert(retried);
+            database.Insert(new DeliveryAttempt { IncomingSmsId = retried.Id, Date = DateTime.Now, Status = "FailedPermanently", Ignore = true });
         }
 
         static GalrodexRun Started()
@@ -89,7 +93,7 @@ namespace Elmerio.Galrodex.Tests
                 Assert.Equal(1, (int)status["DeliveredEMails"]);
                 Assert.Equal(1, (int)status["UndeliveredEMails"]);
                 Assert.Equal(1, (int)status["FailedSms"]);
-                Assert.Equal(0, (int)status["UndeliveredSms"]);
+                Assert.Equal(1, (int)status["UndeliveredSms"]);
             }
         }
 
@@ -103,6 +107,7 @@ namespace Elmerio.Galrodex.Tests
 
                 var delivered = JArray.Parse(GetText("/api/email2sms?status=Delivered&count=10&page=0"));
                 Assert.Equal("Delivered", (string)delivered.Single()["DeliveryStatus"]);
+                Assert.Equal("Waiting one", (string)JArray.Parse(GetText("/api/email2sms?status=undelivered")).Single()["Subject"]);
 
                 var lines = GetCsv("/api/email2sms?format=csv");
                 Assert.Equal(2, lines.Length);
@@ -129,13 +134,16 @@ namespace Elmerio.Galrodex.Tests
         {
             using (Started())
             {
-                var sms = JArray.Parse(GetText("/api/sms2email")).Single();
-                Assert.Equal("ab@example.com", (string)sms["RecipientEMailAddress"]);
-                Assert.Equal("Alice", (string)sms["SenderName"]);
+                var list = JArray.Parse(GetText("/api/sms2email"));
+                Assert.Equal(2, list.Count);
+                Assert.Equal("ab@example.com", (string)list[1]["RecipientEMailAddress"]);
+                Assert.Equal("Alice", (string)list[1]["SenderName"]);
+                Assert.Equal(" try again", (string)JArray.Parse(GetText("/api/sms2email?status=undelivered")).Single()["Text"]);
 
-                var line = GetCsv("/api/sms2email?format=csv").Single();
-                Assert.StartsWith("1;+31600000001; hi there;", line);
-                Assert.EndsWith(";FailedPermanently", line);
+                var lines = GetCsv("/api/sms2email?format=csv");
+                Assert.Equal(2, lines.Length);
+                Assert.StartsWith("1;+31600000001; hi there;", lines[1]);
+                Assert.EndsWith(";FailedPermanently", lines[1]);
             }
         }
 
@@ -164,12 +172,19 @@ namespace Elmerio.Galrodex.Tests
                 Assert.Equal(0, (int)JObject.Parse(Post("/api/knownusers/save", new { Name = " ", Surname = "Nameless" }))["Id"]);
                 using (var database = galrodex.OpenDatabase())
                 {
+                    database.Insert(new KnownUser { EMailAddress = "clerk@example.com", Name = "Clara", Surname = "Clerk", PasswordHash = MD5.Create().ComputeHash(Encoding.ASCII.GetBytes("secret")) });
                     var saved = database.QueryKnownUsers(u => u.Id == id).Single();
                     Assert.Equal("Everts", saved.Surname);
                     Assert.Null(saved.EMailAddress);
                     Assert.Empty(database.QueryKnownUsers(u => u.Surname == "Nameless"));
                 }
 
+                // Only an administrator changes the known users.
+                foreach (var path in new[] { "save", "delete", "replaceall" })
+                {
+                    var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(new { Id = id }));
+                    Assert.Equal(HttpStatusCode.Forbidden, GalrodexRun.Web("clerk@example.com", "secret").PostAsync("/api/knownusers/" + path, content).Result.StatusCode);
+                }
                 Assert.Equal("true", Post("/api/knownusers/delete", new { Id = id }));
                 Assert.Equal("false", Post("/api/knownusers/delete", new { Id = id }));
                 using (var database = galrodex.OpenDatabase())

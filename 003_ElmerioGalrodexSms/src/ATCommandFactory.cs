@@ -68,9 +68,10 @@ namespace Elmerio.Galrodex.Sms
 
 		private static string UnicodeEncode(string message)
 		{
-			var utf8Bytes = System.Text.Encoding.UTF8.GetBytes(message);
+			// UCS2: two bytes a character, high byte first, as data coding scheme 8 expects.
+			var ucs2Bytes = System.Text.Encoding.BigEndianUnicode.GetBytes(message);
 
-			var hexString = BitConverter.ToString(utf8Bytes).Replace("-", string.Empty);
+			var hexString = BitConverter.ToString(ucs2Bytes).Replace("-", string.Empty);
 
 			return hexString;
 		}

@@ -1,6 +1,7 @@
 using NLog;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.Text;
 using System.Threading;
@@ -19,14 +20,14 @@ namespace Elmerio.Galrodex.Sms
 		private const string PIN_RESPONSE_REGEX = @"(\+CPIN:|\+CME ERROR:)\ (?<response>\w*-* *\w* *\w*)";
 		private const string SEND_SMS_RESPONSE_REGEX = @"(\+CMGS:\ (?<messageId>\d+))|\+CMS\ ERROR:\ (?<errorCode>\d+)";
 		/// <summary>
-		/// The text is taken from the line after the header, and the date stops before the "+" time
-		/// zone suffix.
+		/// The text is taken from the line after the header, and the date stops before the "+" or "-"
+		/// time zone suffix.
 		/// </summary>
-		private const string GET_SMS_RESPONSE_REGEX = @"\+CMGL:\ (?<messageId>\d+),\""(?<messageBox>.*?)\"",\""(?<phoneNumber>.*?)\"",(?<someValue>.*?),\""(?<messageDate>.*?)\+.*\n(?<messageText>.*)";
+		private const string GET_SMS_RESPONSE_REGEX = @"\+CMGL:\ (?<messageId>\d+),\""(?<messageBox>.*?)\"",\""(?<phoneNumber>.*?)\"",(?<someValue>.*?),\""(?<messageDate>.*?)[+-].*\n(?<messageText>.*)";
 		/// <summary>
-		/// Captures "rssi,ber" as one string, e.g. "23,99".
+		/// Captures the rssi of "rssi,ber", e.g. 23 of "23,99".
 		/// </summary>
-		private const string GET_SIGNAL_STRENGTH_RESPONSE_REGEX = @"\+CSQ:\s*(?<value>\d*,\d*)";
+		private const string GET_SIGNAL_STRENGTH_RESPONSE_REGEX = @"\+CSQ:\s*(?<value>\d*),\d*";
 
 		private static Logger logger = LogManager.GetCurrentClassLogger();
 
@@ -141,7 +142,7 @@ namespace Elmerio.Galrodex.Sms
 							Id = long.Parse(match.Groups["messageId"].Value),
 							Box = match.Groups["messageBox"].Value,
 							PhoneNumber = match.Groups["phoneNumber"].Value,
-							Date = DateTime.ParseExact(match.Groups["messageDate"].Value, "yy/MM/dd,HH:mm:ss", null),
+							Date = DateTime.ParseExact(match.Groups["messageDate"].Value, "yy/MM/dd,HH:mm:ss", CultureInfo.InvariantCulture),
 							Text = match.Groups["messageText"].Value
 						};
 
@@ -189,8 +190,8 @@ namespace Elmerio.Galrodex.Sms
 
 			var responseProcessor = new Action<string>((response) =>
 			{
-				// The trimmed response must be exactly OK.
-				if (response.Trim() == "OK")
+				// One line must be exactly OK; status lines such as "+CPIN: READY" may follow it.
+				if (Regex.IsMatch(response, "^OK\r?$", RegexOptions.Multiline))
 					result = true;
 				else
 					logger.Warn("Failed to set the sim pin");
@@ -210,6 +211,7 @@ namespace Elmerio.Galrodex.Sms
 			this.port.ReadTimeout = readTimeout;
 
 			var responseBuilder = new StringBuilder();
+			var stopReading = false;
 
 			if (logger.IsTraceEnabled)
 			    logger.Trace("Writing command to modem: {0}", command.StartsWith("AT+CPIN=") ? "AT+CPIN=\"****\"" : command);
@@ -221,7 +223,7 @@ namespace Elmerio.Galrodex.Sms
 
 				try
 				{
-					while (true)
+					while (!stopReading)
 					{
 						var receivedData = port.ReadLine().Trim();
 
@@ -242,9 +244,13 @@ namespace Elmerio.Galrodex.Sms
 				}
 			});
 
-			// The response is handed to the processor whether or not the reader thread finished in
-			// 10000 ms.
-			ModemClient.ExecuteWithTimeout(targetMethod, 10000); //Never longer then 10000ms communication
+			// A reader that did not finish in 10000 ms, or failed, is stopped at its next line and
+			// its partial response is not handed to the processor.
+			if (!ModemClient.ExecuteWithTimeout(targetMethod, 10000)) //Never longer then 10000ms communication
+			{
+				stopReading = true;
+				throw new Exceptions.GenericModemException(string.Format("No complete response from the modem to '{0}'", command.Trim()));
+			}
 
 			if (logger.IsTraceEnabled)
 				logger.Trace("Received response from modem: {0}", responseBuilder.ToString());
@@ -253,22 +259,34 @@ namespace Elmerio.Galrodex.Sms
 		}
 
 		/// <summary>
-		/// Runs the delegate on a new thread and returns whether it finished within the timeout;
-		/// the thread keeps running after a timeout.
+		/// Runs the delegate on a new thread and returns whether it finished within the timeout
+		/// without throwing; the thread keeps running after a timeout.
 		/// </summary>
 		public static bool ExecuteWithTimeout(Delegate method, int timeout)
 		{
             var waitHandle = new ManualResetEvent(false);
+			var success = false;
 			var methodThread = new Thread(() =>
 			{
-				// The delegate must take no parameters, since it is invoked with a null argument
-				// list.
-				method.Method.Invoke(method.Target, null);
-				waitHandle.Set();
+				try
+				{
+					// The delegate must take no parameters, since it is invoked with a null
+					// argument list.
+					method.Method.Invoke(method.Target, null);
+					success = true;
+				}
+				catch (Exception e)
+				{
+					logger.Error("Modem communication failed: {0}", e.InnerException?.Message ?? e.Message);
+				}
+				finally
+				{
+					waitHandle.Set();
+				}
 			});
 
 			methodThread.Start();
-			return waitHandle.WaitOne(timeout);
+			return waitHandle.WaitOne(timeout) && success;
 		}
 
 		private void EnableTextMode()
@@ -378,9 +396,7 @@ namespace Elmerio.Galrodex.Sms
                 {
                     var value = match.Groups["value"].Value;
 
-                    // The captured value contains a comma, so the result depends on the current
-                    // culture's number format.
-                    success = decimal.TryParse(value, out signalStrength);
+                    success = decimal.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out signalStrength);
                 }
 				else
 				{

@@ -59,8 +59,9 @@ namespace Elmerio.Galrodex.Sms
 						if (value < 1 || value > 53)
 							throw new ArgumentException("The validity must be between 1 and 53 weeks", "value");
 
-						// 53 weeks gives 245, within the week range 197 to 255.
-						return (byte)(value + 192);
+						// The week range 197 to 255 starts at 5 weeks, so 1 to 4 weeks are given
+						// in days (7 to 28 days, 173 to 194); 53 weeks gives 245.
+						return (byte)(value < 5 ? value * 7 + 166 : value + 192);
 					}
 				default:
 					// An undefined scheme value encodes as 0.

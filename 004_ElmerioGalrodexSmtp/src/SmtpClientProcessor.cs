@@ -57,10 +57,10 @@ namespace Elmerio.Galrodex.Smtp
 
         public async void ProcessAsync()
         {
-            WriteLine(SmtpResponseMessage.WELCOME, server.Domain);
-
             await Task.Run(() =>
             {
+                // Inside the task, so a client that is already gone ends only its own session.
+                WriteLine(SmtpResponseMessage.WELCOME, server.Domain);
                 string receivedLine;
 
                 while ((receivedLine = ReadLine()) != null)
@@ -273,7 +273,12 @@ namespace Elmerio.Galrodex.Smtp
                 return;
             }
 
+            // The mail transaction is reset; the HELO stays.
+            var heloMessage = currentMessage;
             InitializeSession();
+            currentMessage.ServerAddress = heloMessage.ServerAddress;
+            currentMessage.ServerDomain = heloMessage.ServerDomain;
+            sessionState = SmtpSessionState.HeloCommandReceived;
             WriteLine(SmtpResponseMessage.OK);
         }
 
@@ -317,6 +322,16 @@ namespace Elmerio.Galrodex.Smtp
             }
 
             EMailAddress = match.Value.Substring(1, match.Value.Length - 2);
+            try
+            {
+                new MailAddress(EMailAddress);
+            }
+            catch (FormatException)
+            {
+                // Not an address that MailAddress takes: answered as a bad argument.
+                EMailAddress = null;
+                return false;
+            }
             return true;
         }
         #endregion

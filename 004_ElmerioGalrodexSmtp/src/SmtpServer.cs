@@ -81,7 +81,9 @@ namespace Elmerio.Galrodex.Smtp
 
         public void Stop()
         {
-            server.Disconnect(false);
+            // A listening socket has no connection to end: it is closed, which ends the accept loop.
+            isListening = false;
+            server.Close();
         }
 
         private void AcceptClients()
@@ -98,6 +100,11 @@ namespace Elmerio.Galrodex.Smtp
                     var client_processor = new SmtpClientProcessor(client, this);
                     client_processor.ProcessAsync();
                 }
+                catch (ObjectDisposedException)
+                {
+                    // The socket was closed; accepting again would fail the same way for ever.
+                    isListening = false;
+                }
                 catch (Exception e)
                 {
                     logger.Error("Failed to accept client connection: {0}", e.Message);
@@ -110,7 +117,7 @@ namespace Elmerio.Galrodex.Smtp
 
         public void Dispose()
         {
-            server.Dispose();
+            server?.Dispose();
         }
     }
 }

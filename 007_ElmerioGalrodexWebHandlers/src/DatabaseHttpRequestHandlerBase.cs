@@ -1,5 +1,6 @@
 using Elmerio.Galrodex.Model;
 using System.ComponentModel.Composition;
+using System.Linq;
 using System.Net;
 
 namespace Elmerio.Galrodex.Web.Handlers
@@ -24,6 +25,18 @@ namespace Elmerio.Galrodex.Web.Handlers
         public virtual void HandlePostRequest(HttpListenerContext context)
         {
             context.Response.StatusCode = 405;
+        }
+
+        /// <summary>
+        /// Whether the authenticated web user has the Administrator role; answers 403 when not.
+        /// </summary>
+        protected bool IsAdministrator(HttpListenerContext context)
+        {
+            var users = Database.QueryKnownUsers(u => !u.IsTemporary && u.EMailAddress == context.User.Identity.Name).ToList();
+            if (users.Any(u => Database.UserHasWebRole(u, "Administrator")))
+                return true;
+            context.Response.StatusCode = 403;
+            return false;
         }
     }
 }

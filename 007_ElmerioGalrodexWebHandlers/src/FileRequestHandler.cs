@@ -1,5 +1,6 @@
 using Elmerio.Galrodex.Model;
 using NLog;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.IO;
@@ -16,7 +17,7 @@ namespace Elmerio.Galrodex.Web.Handlers
 
         private static string basePath;
 
-        private Dictionary<string, byte[]> cache;
+        private ConcurrentDictionary<string, byte[]> cache;
 
         private int cacheMaxFileSize = -1;
 
@@ -45,7 +46,7 @@ namespace Elmerio.Galrodex.Web.Handlers
         {
             if (cache == null)
             {
-                cache = new Dictionary<string, byte[]>();
+                cache = new ConcurrentDictionary<string, byte[]>();
                 cacheMaxFileSize = Database.QueryConfiguration().WebServerFileCacheMaxSize;
             }
 
@@ -56,8 +57,10 @@ namespace Elmerio.Galrodex.Web.Handlers
             if (absPath == "/")
                 absPath = "/index.html";
 
-            string file = basePath + "/www/" + absPath;
-            file = HttpUtility.UrlDecode(file);
+            // The request path is decoded before it is joined to the www folder, and a path that
+            // leaves that folder is answered as not found.
+            string www = Path.GetFullPath(basePath + "/www/");
+            string file = Path.GetFullPath(www + HttpUtility.UrlDecode(absPath));
 
             context.Response.ContentType = GetContentTypeForFile(file);
 
@@ -67,7 +70,7 @@ namespace Elmerio.Galrodex.Web.Handlers
             }
             else
             {
-                if (File.Exists(file))
+                if (file.StartsWith(www) && File.Exists(file))
                 {
                     CacheAndWriteFile(context, file);
                 }
@@ -89,7 +92,7 @@ namespace Elmerio.Galrodex.Web.Handlers
             {
                 if (logger.IsTraceEnabled)
                     logger.Trace("Caching file '{0}'", filename);
-                cache.Add(filename, data);
+                cache[filename] = data;
             }
 
             WriteResponse(context, data);

@@ -20,6 +20,8 @@ namespace Elmerio.Galrodex.Web.Handlers
 
         public override void HandlePostRequest(HttpListenerContext context)
         {
+            if (!IsAdministrator(context))
+                return;
             bool success = false;
             try
             {
@@ -35,6 +37,8 @@ namespace Elmerio.Galrodex.Web.Handlers
                     string.IsNullOrWhiteSpace(u.MobileNumber)))
                     throw new Exception("Invalid data in the list");
 
+                // One transaction, so a failing insert leaves the old list in place.
+                Database.BeginTransaction();
                 var oldList = Database.QueryKnownUsers(u => true).ToList();
                 oldList.ForEach(u => Database.Delete(u));
                 list.ForEach(u =>
@@ -43,10 +47,12 @@ namespace Elmerio.Galrodex.Web.Handlers
                     Database.Insert(u);
                 }
                     );
+                Database.Commit();
                 success = true;
             }
             catch (Exception)
             {
+                Database.Rollback();
             }
 
             using (var writer = new System.IO.StreamWriter(context.Response.OutputStream))

@@ -19,6 +19,8 @@ namespace Elmerio.Galrodex.Web.Handlers
 
         public override void HandlePostRequest(HttpListenerContext context)
         {
+            if (!IsAdministrator(context))
+                return;
             string body = new System.IO.StreamReader(context.Request.InputStream).ReadToEnd();
             var knownUser = JsonConvert.DeserializeObject<KnownUser>(body);
             bool isNew = false;

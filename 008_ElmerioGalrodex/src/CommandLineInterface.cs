@@ -31,10 +31,9 @@ namespace Elmerio.Galrodex
             while (input != "/quit")
             {
                 Console.Write(":> ");
-                // Input is lower-cased before matching, so "LIST_SMS_QUEUE" works too. ReadLine
-                // returns null at end of input, which makes ToLower throw and ends the loop with
-                // an exception.
-                input = Console.ReadLine().ToLower();
+                // Input is lower-cased before matching, so "LIST_SMS_QUEUE" works too. The end of
+                // the input (ReadLine answers null) counts as "/quit".
+                input = (Console.ReadLine() ?? "/quit").ToLower();
                 ProcessCommand(input);
             }
         }

@@ -508,9 +508,9 @@ namespace Elmerio.Galrodex
                                                                     AND Id NOT IN (SELECT IncomingEMailId
                                                                                     FROM DeliveryAttempt
                                                                                     WHERE (Ignore IS NULL OR Ignore < 1) 
-                                                                                    AND Status = 'Delivered'
+                                                                                    AND (Status = 'Delivered'
                                                                                     OR Status = 'FailedPermanently'
-                                                                                    OR Status = 'HandledByPreprocessor')
+                                                                                    OR Status = 'HandledByPreprocessor'))
                                                                     ORDER By Id DESC
                                                                     LIMIT ?,?", startDate, endDate, offset, count);
                 }
@@ -558,9 +558,9 @@ namespace Elmerio.Galrodex
                                                                     AND Id NOT IN (SELECT IncomingSmsId
                                                                                     FROM DeliveryAttempt
                                                                                     WHERE (Ignore IS NULL OR Ignore < 1) 
-                                                                                    AND Status = 'Delivered'
+                                                                                    AND (Status = 'Delivered'
                                                                                     OR Status = 'FailedPermanently'
-                                                                                    OR Status = 'HandledByPreprocessor')
+                                                                                    OR Status = 'HandledByPreprocessor'))
                                                                     ORDER By Id DESC
                                                                     LIMIT ?,?", startDate, endDate, offset, count);
                 }
@@ -667,6 +667,8 @@ namespace Elmerio.Galrodex
 
         private void CreateDeliveryStatusView()
         {
+            // Made anew at each start, so an older database gets the mended undelivered counts too.
+            Execute("DROP VIEW IF EXISTS DeliveryStatusView");
             Execute(@"CREATE VIEW IF NOT EXISTS DeliveryStatusView
                         AS
                         SELECT *
@@ -679,7 +681,7 @@ namespace Elmerio.Galrodex
                           FROM ActiveIncomingSmsView
                           WHERE Id NOT IN (SELECT IncomingSmsId
                                            FROM DeliveryAttempt
-                                           WHERE (Ignore IS NULL OR Ignore < 1) AND Status = 'Delivered' OR Status = 'FailedPermanently' OR Status = 'HandledByPreprocessor')
+                                           WHERE (Ignore IS NULL OR Ignore < 1) AND (Status = 'Delivered' OR Status = 'FailedPermanently' OR Status = 'HandledByPreprocessor'))
                          )
                         )
                         CROSS JOIN
@@ -691,7 +693,7 @@ namespace Elmerio.Galrodex
                           FROM ActiveIncomingEMailView
                           WHERE Id NOT IN (SELECT IncomingEMailId
                                            FROM DeliveryAttempt
-                                           WHERE (Ignore IS NULL OR Ignore < 1) AND Status = 'Delivered' OR Status = 'FailedPermanently' OR Status = 'HandledByPreprocessor')
+                                           WHERE (Ignore IS NULL OR Ignore < 1) AND (Status = 'Delivered' OR Status = 'FailedPermanently' OR Status = 'HandledByPreprocessor'))
                          )
                         )
                         CROSS JOIN

@@ -41,16 +41,25 @@ namespace Elmerio.Galrodex
 		{
 			for(int cycleCount = 0; ; )
 			{
-				configuration.Reload();
-				logger.Trace("Cycle {0}", cycleCount++);
-
-				GetModemSignalStrength();
-
-				ReadIncomingSmsToDatabase();
-				if(!configuration.Current.PauseDelivery)
+				// A cycle that fails is logged, and the next one starts as usual.
+				try
 				{
-					DeliverUndeliveredSmsToEMail();
-					DeliverUndeliveredEMailsToSms();
+					configuration.Reload();
+					logger.Trace("Cycle {0}", cycleCount++);
+
+					GetModemSignalStrength();
+
+					ReadIncomingSmsToDatabase();
+					if(!configuration.Current.PauseDelivery)
+					{
+						DeliverUndeliveredSmsToEMail();
+						DeliverUndeliveredEMailsToSms();
+					}
+				}
+				catch(Exception ex)
+				{
+					if(logger.IsErrorEnabled)
+						logger.Error("Monitor cycle failed: {0}", ex.Message);
 				}
 				await Task.Delay(30000);
 			}
@@ -126,20 +135,21 @@ namespace Elmerio.Galrodex
 					else
 					{
 						logger.Trace("Recipient user not found");
-						sms.Text = message.Text;
+						sms.Text = smsText;
 					}
 				}
 
 				try
 				{
-					modemClient.DeleteMessage(message.Id);
-
+					// Stored before it is deleted from the modem, so a failing insert leaves it there.
 					if(sms != null)
 					{
 						database.Insert(sms);
 						logger.Trace("Setting previous message with id: {0}", sms.Id);
 						previousSms = sms;
 					}
+
+					modemClient.DeleteMessage(message.Id);
 				}
 				catch(GenericModemException ex)
 				{
@@ -369,7 +379,7 @@ namespace Elmerio.Galrodex
 							else
 							{
 								// SEND THE SMS
-								var messageText = String.Format("{0} {1}", GSMCharacterEncoder.ToGsmCharacters(EncodedWordDecoder.Decode(EMail.Subject)), senderUser.Initials);
+								var messageText = String.Format("{0} {1}", GSMCharacterEncoder.ToGsmCharacters(EncodedWordDecoder.Decode(EMail.Subject ?? "")), senderUser.Initials);
 
 								try
 								{
@@ -449,7 +459,7 @@ namespace Elmerio.Galrodex
 				body.AppendLine("Fout details:\n");
 				foreach(var deliveryAttempt in deliveryAttempts)
 				{
-					body.AppendFormat("\tPoging: {0}\n\t{1}\n\t{2}", 
+					body.AppendFormat("\tPoging: {0}\n\t{1}\n\t{2}\n", 
 					                  deliveryAttempt.Date,
 					                  deliveryAttempt.Status,
 					                  deliveryAttempt.Error);
@@ -460,7 +470,7 @@ namespace Elmerio.Galrodex
 					SendMail(client, new MailAddress(sender.EMailAddress, String.Format("{0} {1}", sender.Surname, sender.Name)), sender, subject, body.ToString());
 				}
 				if(logger.IsTraceEnabled)
-					logger.Trace("Delivered a 'failed permanently' notification mail to {0}: {1}", sender.EMailAddress);
+					logger.Trace("Delivered a 'failed permanently' notification mail to {0}: {1}", sender.EMailAddress, subject);
 			}
 			catch(Exception ex)
 			{

@@ -1,5 +1,6 @@
 using NLog;
 using System;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -69,18 +70,17 @@ namespace Elmerio.Galrodex.Helpers
                     }
                     else if (encoding.Equals("Q"))
                     {
-                        var decodedValue = new Regex("(\\=([0-9A-F][0-9A-F]))", RegexOptions.IgnoreCase)
-                            .Replace(value, (mt) =>
-                        {                                                                            
-                            var b = Convert.ToInt32(mt.Groups[2].Value, 16);                                                                                        
-                            // Each =XX byte is decoded alone, so multi-byte characters such as
-                            // UTF-8 sequences come out as separate, broken characters.
-                            return Encoding.GetEncoding(charset).GetString(new[] { Convert.ToByte(b) });
+                        // Underscore means space in Q encoding; only this word's own underscores
+                        // are replaced, before "=5F" is decoded to an underscore.
+                        var decodedValue = new Regex("(\\=([0-9A-F][0-9A-F]))+", RegexOptions.IgnoreCase)
+                            .Replace(value.Replace('_', ' '), (mt) =>
+                        {
+                            // A run of =XX bytes is decoded at once, so multi-byte characters such
+                            // as UTF-8 sequences come out whole.
+                            var bytes = mt.Groups[2].Captures.Cast<Capture>().Select(c => Convert.ToByte(c.Value, 16)).ToArray();
+                            return Encoding.GetEncoding(charset).GetString(bytes);
                         });
                         result += decodedValue;
-                        // Underscore means space in Q encoding; this replaces it in the whole
-                        // result so far, including plain text copied earlier.
-                        result = result.Replace('_', ' ');
                     }
                     else
                     {

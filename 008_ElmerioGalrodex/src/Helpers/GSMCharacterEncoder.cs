@@ -11,7 +11,7 @@ namespace Elmerio.Galrodex.Helpers
     {
         #region Fields
 
-        public const string GSM_CHARACTERS = " @£$¥èéùìòÇ`Øø`ÅåΔ_ΦΓΛΩΠΨΣΘΞ`ÆæßÉ!\"#¤%&'()*=,-./0123456789:;<=>?¡ABCDEFGHIJKLMNOPQRSTUVWXYZÄÖÑÜ`¿abcdefghijklmnopqrstuvwxyzäöñüà";
+        public const string GSM_CHARACTERS = " @£$¥èéùìòÇ\nØø\rÅåΔ_ΦΓΛΩΠΨΣΘΞÆæßÉ!\"#¤%&'()*=,-./0123456789:;<=>?¡ABCDEFGHIJKLMNOPQRSTUVWXYZÄÖÑÜ§¿abcdefghijklmnopqrstuvwxyzäöñüà";
         /// <summary>
         /// Applied in list order before filtering; characters with no entry and not in
         /// GSM_CHARACTERS become '*'.

@@ -23,7 +23,6 @@ namespace Elmerio.Galrodex.Helpers
                     // Invoked by reflection with no arguments, so the delegate must take none.
                     method.Method.Invoke(method.Target, null);
                     success = true;
-                    waitHandle.Set();
                 }
                 catch(Exception e)
                 {
@@ -31,6 +30,11 @@ namespace Elmerio.Galrodex.Helpers
                     {
                         logger.Trace("Timed method exception: {0}", e.Message);
                     }
+                }
+                finally
+                {
+                    // Also set when the delegate threw, so the caller does not wait out the timeout.
+                    waitHandle.Set();
                 }
             }));
             t.Start();

@@ -126,6 +126,7 @@ namespace Elmerio.Galrodex.Web
             }
             catch (Exception ex)
             {
+                context.Response.StatusCode = 500;
                 Console.WriteLine(ex.ToString());
             }
             finally
