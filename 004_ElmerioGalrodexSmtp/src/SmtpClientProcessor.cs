@@ -273,12 +273,9 @@ namespace Elmerio.Galrodex.Smtp
                 return;
             }
 
-            // The mail transaction is reset; the HELO stays.
-            var heloMessage = currentMessage;
-            InitializeSession();
-            currentMessage.ServerAddress = heloMessage.ServerAddress;
-            currentMessage.ServerDomain = heloMessage.ServerDomain;
+            // The mail transaction is reset as after DATA; the HELO stays.
             sessionState = SmtpSessionState.HeloCommandReceived;
+            currentMessage = new SmtpMessage { ServerAddress = currentMessage.ServerAddress, ServerDomain = currentMessage.ServerDomain };
             WriteLine(SmtpResponseMessage.OK);
         }
 

@@ -135,7 +135,6 @@ namespace Elmerio.Galrodex
 					else
 					{
 						logger.Trace("Recipient user not found");
-						sms.Text = smsText;
 					}
 				}
 
