@@ -19,7 +19,7 @@ namespace Elmerio.Galrodex.Tests
     {
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
         static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
-        static readonly string ProgramFolder = Path.Combine(Root, "008_ElmerioGalrodex", "bin", Configuration, "net48");
+        static readonly string ProgramFolder = Path.Combine(Root, "Galrodex", "bin", Configuration, "net48");
 
         Process process;
 
