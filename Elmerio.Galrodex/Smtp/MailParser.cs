@@ -28,8 +28,8 @@ namespace Elmerio.Galrodex.Smtp
             return Enumerable.Select<Match, Tuple<string, string>>(Enumerable.Select<string, Match>(Enumerable.Where<string>(Enumerable.TakeWhile<string>(Enumerable.SkipWhile<string>(
               regexCandidates.Split(new string[] { "\n" }, StringSplitOptions.None), l => string.Equals(l, "")),
               l => !string.Equals(l, "")),
-              l => MailParser.op_HatQmark(l, MailParser.headerRegex)),
-              l => MailParser.op_HatBang(l, MailParser.headerRegex)),
+              l => MailParser.IsRegexMatch(l, MailParser.headerRegex)),
+              l => MailParser.FirstRegexMatch(l, MailParser.headerRegex)),
               m => new Tuple<string, string>
               (MailParser.GroupValue(m, 1),
               MailParser.restoreHeaderNewLines(MailParser.GroupValue(m, 2))));
@@ -58,27 +58,27 @@ namespace Elmerio.Galrodex.Smtp
         /// Check if Regex is found
         /// </summary>
         [CompilationArgumentCounts(new int[] { 1, 1 })]
-        internal static bool op_HatQmark(string a, string b)
+        internal static bool IsRegexMatch(string input, string pattern)
         {
-            return Regex.IsMatch(a, b, RegexOptions.Multiline | RegexOptions.Singleline);
+            return Regex.IsMatch(input, pattern, RegexOptions.Multiline | RegexOptions.Singleline);
         }
 
         /// <summary>
         /// Returns first Regex based match from string
         /// </summary>
         [CompilationArgumentCounts(new int[] { 1, 1 })]
-        internal static Match op_HatBang(string a, string b)
+        internal static Match FirstRegexMatch(string input, string pattern)
         {
-            return Regex.Match(a, b, RegexOptions.Multiline | RegexOptions.Singleline);
+            return Regex.Match(input, pattern, RegexOptions.Multiline | RegexOptions.Singleline);
         }
 
         /// <summary>
         /// Returns match from given match list in object matching given index.
         /// </summary>
         [CompilationArgumentCounts(new int[] { 1, 1 })]
-        internal static string GroupValue(Match a, int b)
+        internal static string GroupValue(Match match, int index)
         {
-            return a.Groups[b].Value;
+            return match.Groups[index].Value;
         }
         /// <summary>
         /// Normalize LF into linux style single LF
