@@ -103,7 +103,7 @@ namespace Elmerio.Galrodex.Smtp
                     HandleHeloCommand(parts);
                     return;
                 case "mail":
-                    HandlEMailCommand(parts);
+                    HandleMailCommand(parts);
                     return;
                 case "rcpt":
                     HandleRcptCommand(parts);
@@ -145,7 +145,7 @@ namespace Elmerio.Galrodex.Smtp
             WriteLine(SmtpResponseMessage.HELO, server.Domain);
         }
 
-        private void HandlEMailCommand(string[] parts)
+        private void HandleMailCommand(string[] parts)
         {
             string senderAddress = null;
 
@@ -269,7 +269,7 @@ namespace Elmerio.Galrodex.Smtp
         {
             if (sessionState == SmtpSessionState.Connected)
             {
-                WriteLine("503 Bad sequence of commands");
+                WriteLine(SmtpResponseMessage.INVALID_COMMAND_ORDER);
                 return;
             }
 
@@ -308,25 +308,25 @@ namespace Elmerio.Galrodex.Smtp
             logger.Trace("Response sent to client '{0}': {1}", client.RemoteEndPoint, line);
         }
 
-        private bool TryExtractEMailAddress(string input, out string EMailAddress)
+        private bool TryExtractEMailAddress(string input, out string eMailAddress)
         {
             var match = EMAIL_ADDRESS_REGEX.Match(input);
 
             if (!match.Success)
             {
-                EMailAddress = null;
+                eMailAddress = null;
                 return false;
             }
 
-            EMailAddress = match.Value.Substring(1, match.Value.Length - 2);
+            eMailAddress = match.Value.Substring(1, match.Value.Length - 2);
             try
             {
-                new MailAddress(EMailAddress);
+                new MailAddress(eMailAddress);
             }
             catch (FormatException)
             {
                 // Not an address that MailAddress takes: answered as a bad argument.
-                EMailAddress = null;
+                eMailAddress = null;
                 return false;
             }
             return true;

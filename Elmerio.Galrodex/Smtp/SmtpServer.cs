@@ -30,13 +30,13 @@ namespace Elmerio.Galrodex.Smtp
         public string Domain { get; private set; }
 
         /// <summary>
-        /// Extize sender filters. All of them should be satisfied
+        /// MEF sender filters. All of them should be satisfied
         /// </summary>
         [ImportMany(typeof(ISenderFilter))]
         public List<ISenderFilter> SenderFilters { get; set; }
 
         /// <summary>
-        /// Extize recipient filters. All of them should be satisfied
+        /// MEF recipient filters. All of them should be satisfied
         /// </summary>
         [ImportMany(typeof(IRecipientFilter))]
         public List<IRecipientFilter> RecipientFilters { get; set; }
