@@ -39,12 +39,12 @@ namespace Elmerio.Galrodex.Sms
 		public static string CreateSendMessageBodyCommand(string message, DataCodingScheme dataCodingScheme = DataCodingScheme.Unicode)
 		{
 			// Ctrl-Z ends the body and tells the modem to send it.
-			var cancelCharacter = '\x1A';
+			var endOfMessageCharacter = '\x1A';
 
 			if (dataCodingScheme == DataCodingScheme.Unicode)
 				message = UnicodeEncode(message);
 			
-			return string.Format("{0}{1}", message, cancelCharacter);
+			return string.Format("{0}{1}", message, endOfMessageCharacter);
 		}
 
 		public static string CreateGetPinStatusCommand()

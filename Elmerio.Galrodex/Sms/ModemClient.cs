@@ -23,7 +23,7 @@ namespace Elmerio.Galrodex.Sms
 		/// The text is taken from the line after the header, and the date stops before the "+" or "-"
 		/// time zone suffix.
 		/// </summary>
-		private const string GET_SMS_RESPONSE_REGEX = @"\+CMGL:\ (?<messageId>\d+),\""(?<messageBox>.*?)\"",\""(?<phoneNumber>.*?)\"",(?<someValue>.*?),\""(?<messageDate>.*?)[+-].*\n(?<messageText>.*)";
+		private const string GET_SMS_RESPONSE_REGEX = @"\+CMGL:\ (?<messageId>\d+),\""(?<messageBox>.*?)\"",\""(?<phoneNumber>.*?)\"",(?<alpha>.*?),\""(?<messageDate>.*?)[+-].*\n(?<messageText>.*)";
 		/// <summary>
 		/// Captures the rssi of "rssi,ber", e.g. 23 of "23,99".
 		/// </summary>
