@@ -17,12 +17,12 @@ namespace Elmerio.Galrodex
         private static Logger logger = LogManager.GetCurrentClassLogger();
         public bool IsInitialized { get; set; }
 
-        public GalrodexDatabase(String database)
-            : base(database, true)
+        public GalrodexDatabase(String databasePath)
+            : base(databasePath, true)
         {
             if (logger.IsTraceEnabled)
             {
-                logger.Trace("Initializing database: '{0}'", database);
+                logger.Trace("Initializing database: '{0}'", databasePath);
             }
             InitializeDatabase();
         }
@@ -667,7 +667,7 @@ namespace Elmerio.Galrodex
 
         private void CreateDeliveryStatusView()
         {
-            // Made anew at each start, so an older database gets the mended undelivered counts too.
+            // Made anew at each start, so an older database gets this definition too.
             Execute("DROP VIEW IF EXISTS DeliveryStatusView");
             Execute(@"CREATE VIEW IF NOT EXISTS DeliveryStatusView
                         AS

@@ -299,7 +299,7 @@ namespace Elmerio.Galrodex
 
 			if(logger.IsTraceEnabled)
 				logger.Trace("Attempting to deliver {0} mails to sms", undeliveredEMailCollection.Count());
-			foreach(var EMail in undeliveredEMailCollection)
+			foreach(var eMail in undeliveredEMailCollection)
 			{
 				DeliveryAttempt deliveryAttempt = new DeliveryAttempt {
 					Date = DateTime.Now
@@ -308,7 +308,7 @@ namespace Elmerio.Galrodex
 				database.Insert(deliveryAttempt);
 
 				// First pass the mail over to all processors that should have a chance to deal with this message
-				if(!PreDeliveryEMailProcessors.OrderByDescending(e => e.Priority).All(p => p.ProcessEmail(EMail) == PreDeliveryProcessingResult.ProccessedAndUnhandled))
+				if(!PreDeliveryEMailProcessors.OrderByDescending(e => e.Priority).All(p => p.ProcessEmail(eMail) == PreDeliveryProcessingResult.ProccessedAndUnhandled))
 				{
 					deliveryAttempt.Status = DeliveryStatusValue.HandledByPreprocessor.ToString();
 					if(logger.IsTraceEnabled)
@@ -319,31 +319,31 @@ namespace Elmerio.Galrodex
 					// So far so good, now handle the regular stuff
 
 					// Sender has to be known
-					var senderUser = database.QueryKnownUsers(u => u.EMailAddress != null && u.EMailAddress.ToLower() == EMail.SenderAddress.ToLower())
+					var senderUser = database.QueryKnownUsers(u => u.EMailAddress != null && u.EMailAddress.ToLower() == eMail.SenderAddress.ToLower())
 						.FirstOrDefault();
 					KnownUser recipientUser = null;
 
 					if(senderUser == null)
 					{
 						deliveryAttempt.Status = DeliveryStatusValue.FailedPermanently.ToString();
-						deliveryAttempt.Error = String.Format("There is no known user for the sender with address '{0}'", EMail.SenderAddress);
+						deliveryAttempt.Error = String.Format("There is no known user for the sender with address '{0}'", eMail.SenderAddress);
 						if(logger.IsErrorEnabled)
 							logger.Error(deliveryAttempt.Error);
 					}
 					else
 					{
 						// Recipient needs to be known
-						var recipientAddressParts = EMail.RecipientAddress.IndexOf('@');
-						if(recipientAddressParts <= 0)
+						var atSignIndex = eMail.RecipientAddress.IndexOf('@');
+						if(atSignIndex <= 0)
 						{
 							deliveryAttempt.Status = DeliveryStatusValue.FailedPermanently.ToString();
-							deliveryAttempt.Error = String.Format("The recipient for mail from '{0}' with Id '{1}' is invalid", EMail.SenderAddress, EMail.Id);
+							deliveryAttempt.Error = String.Format("The recipient for mail from '{0}' with Id '{1}' is invalid", eMail.SenderAddress, eMail.Id);
 							if(logger.IsErrorEnabled)
 								logger.Error(deliveryAttempt.Error);
 						}
 						else
 						{
-							var mobileNumber = EMail.RecipientAddress.Substring(0, recipientAddressParts);
+							var mobileNumber = eMail.RecipientAddress.Substring(0, atSignIndex);
 							recipientUser = database.QueryKnownUsers(u => u.MobileNumber != null && u.MobileNumber == mobileNumber && (!u.IsTemporary || (u.IsTemporary && DateTime.Now < u.ExpirationDate))).FirstOrDefault();
 							if(recipientUser == null)
 							{
@@ -378,7 +378,7 @@ namespace Elmerio.Galrodex
 							else
 							{
 								// SEND THE SMS
-								var messageText = String.Format("{0} {1}", GSMCharacterEncoder.ToGsmCharacters(EncodedWordDecoder.Decode(EMail.Subject ?? "")), senderUser.Initials);
+								var messageText = String.Format("{0} {1}", GSMCharacterEncoder.ToGsmCharacters(EncodedWordDecoder.Decode(eMail.Subject ?? "")), senderUser.Initials);
 
 								try
 								{
@@ -389,7 +389,7 @@ namespace Elmerio.Galrodex
 								}
 								catch(Exception ex)
 								{
-									if(database.QueryDeliveryAttemptsForIncomingEMail(EMail, (d) => !d.Ignore).Count() > configuration.Current.SendSmsRetryCount)
+									if(database.QueryDeliveryAttemptsForIncomingEMail(eMail, (d) => !d.Ignore).Count() > configuration.Current.SendSmsRetryCount)
 									{
 										deliveryAttempt.Status = DeliveryStatusValue.FailedPermanently.ToString();
 										deliveryAttempt.Error = "To many retries";
@@ -413,13 +413,13 @@ namespace Elmerio.Galrodex
 					{
 						if(deliveryAttempt.Status == DeliveryStatusValue.FailedPermanently.ToString())
 						{
-							SendFailedPermanentlyMail(EMail, senderUser, recipientUser);
+							SendFailedPermanentlyMail(eMail, senderUser, recipientUser);
 						}
 					}
 				}
 
 				// Save the outcome of delivery attempt
-				deliveryAttempt.IncomingEMailId = EMail.Id;
+				deliveryAttempt.IncomingEMailId = eMail.Id;
 				database.Update(deliveryAttempt);
 			}
 		}
@@ -440,20 +440,20 @@ namespace Elmerio.Galrodex
 			};
 		}
 
-		void SendFailedPermanentlyMail(IncomingEMail EMail, KnownUser sender, KnownUser recipient)
+		void SendFailedPermanentlyMail(IncomingEMail eMail, KnownUser sender, KnownUser recipient)
 		{
 			try
 			{
-				var deliveryAttempts = database.QueryDeliveryAttemptsForIncomingEMail(EMail);
+				var deliveryAttempts = database.QueryDeliveryAttemptsForIncomingEMail(eMail);
 
 				var subject =
 					String.Format(
 						"[Galrodex] Uw bericht naar {0} werd niet afgeleverd",
-						recipient != null ? String.Format("{0} {1}", recipient.Name, recipient.Surname) : EMail.RecipientAddress
+						recipient != null ? String.Format("{0} {1}", recipient.Name, recipient.Surname) : eMail.RecipientAddress
 					);
 				var body = new StringBuilder();
 				body.AppendFormat("We hebben {0} maal geprobeerd maar het bericht kon niet worden afgeleverd\n\n", deliveryAttempts.Count());
-				body.AppendFormat("Origineel bericht: {0}\n\n", EMail.Subject);
+				body.AppendFormat("Origineel bericht: {0}\n\n", eMail.Subject);
 
 				body.AppendLine("Fout details:\n");
 				foreach(var deliveryAttempt in deliveryAttempts)
@@ -555,9 +555,9 @@ namespace Elmerio.Galrodex
 
 		KnownUser FindEMailRecipientForSmsFromPreviousCommunications(KnownUser sender)
 		{
-			var k = String.Format("{0}@{1}", sender.MobileNumber, configuration.Current.Domain);
+			var mobileAddress = String.Format("{0}@{1}", sender.MobileNumber, configuration.Current.Domain);
 
-			var user = database.FindLastKnownUserWhoSentMailToMobile(k);
+			var user = database.FindLastKnownUserWhoSentMailToMobile(mobileAddress);
 
 			if(user != null && logger.IsTraceEnabled)
 				logger.Trace("Found the last person who mailed to the user sending the sms: {0} {1} <{2}>", user.Name, user.Surname, user.EMailAddress);

@@ -24,11 +24,11 @@ namespace Elmerio.Galrodex.Web.Handlers
             if (!int.TryParse(context.Request.QueryString["id"], out id))
                 return;
             var mail = Database.GetIncomingEMailWithSenderAndRecipient(id);
-            var validations = Database.QueryDeliveryAttempt(d => d.IncomingEMailId == id);
+            var deliveryAttempts = Database.QueryDeliveryAttempt(d => d.IncomingEMailId == id);
             string responseString = JsonConvert.SerializeObject(new
             {
                 Mail = mail,
-                ValidationAttempts = validations
+                ValidationAttempts = deliveryAttempts
             });
             using (var writer = new System.IO.StreamWriter(context.Response.OutputStream))
                 writer.Write(responseString);
